@@ -183,7 +183,7 @@ namespace GlowSticks
         /// Binds under the current language's names and carries over an unbound value stored under
         /// this language, the other language, or the legacy name, tried in that order.
         /// </summary>
-        public static ConfigEntry<T> B<T>(ConfigFile c, string id, T def, AcceptableValueBase range)
+        public static ConfigEntry<T> B<T>(ConfigFile c, string id, T def, AcceptableValueBase range = null)
         {
             var want = new ConfigDefinition(Lang.Sec(id, Lang.En), Lang.Key(id, Lang.En));
             var other = new ConfigDefinition(Lang.Sec(id, !Lang.En), Lang.Key(id, !Lang.En));
