@@ -162,11 +162,7 @@ namespace BepInEx.Configuration
         public ConfigFile(string path)
         {
             ConfigFilePath = path;
-            if (File.Exists(path)) Reload();
-        }
-
-        void Reload()
-        {
+            if (!File.Exists(path)) return;
             string section = "";
             foreach (string raw in File.ReadAllLines(ConfigFilePath, Encoding.UTF8))
             {
@@ -174,9 +170,7 @@ namespace BepInEx.Configuration
                 if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2).Trim(); continue; }
                 int eq = line.IndexOf('=');
                 if (line.StartsWith("#") || eq < 0) continue;
-                var def = new ConfigDefinition(section, line.Substring(0, eq).Trim());
-                if (Entries.TryGetValue(def, out ConfigEntryBase e)) e.SetSerializedValue(line.Substring(eq + 1));
-                else OrphanedEntries[def] = line.Substring(eq + 1).Trim();
+                OrphanedEntries[new ConfigDefinition(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
             }
         }
 
