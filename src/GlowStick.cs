@@ -158,6 +158,7 @@ namespace GlowSticks
                 s._prev = pos;
                 go.transform.position = pos;
                 go.transform.rotation = UnityEngine.Random.rotationUniform;
+                s._netRot = go.transform.rotation;
                 try
                 {
                     CapsuleCollider cc = go.AddComponent<CapsuleCollider>();

@@ -198,6 +198,9 @@ public class JobTests
         Assert.True(c.remote);
         Assert.Equal(Glow.Colors[3], c.color);
         Assert.Equal(new Vector3(1f, 0.5f, 3f), c.transform.position);
+        Vector3 fwd = c.transform.forward;
+        Host.Run(0.2f);
+        Assert.True(Host.Near(c.transform.forward, fwd), "keeps its spawn pose until a move");
 
         Host.Send(Host.MAGIC, (byte)2, 500, 1.5f, 0.5f, 3f, 0f, 0f, 0f, 1f);
         Host.Run(0.3f);
