@@ -323,8 +323,8 @@ namespace GlowSticks
                 // A stick counts as still below 0.02 speed. Any movement restarts the timer.
                 if (s.rb.velocity.magnitude < 0.02f) s._netStill += dt;
                 else s._netStill = 0f;
-                // After 0.35 s of stillness, or 8 s after spawn, the stick sends one final Settle
-                // and leaves the queue. Peers then pin it in place.
+                // After 0.35 s of stillness, or 8 s after spawn or release, the stick sends one
+                // final Settle and leaves the queue. Peers then pin it in place.
                 if (s._netStill > 0.35f || (Time.time - s.bornAt) > 8f)
                 {
                     Outbox.RemoveAt(i);
@@ -638,6 +638,11 @@ namespace GlowSticks
             {
                 _held.grabbed = false;
                 _held.rb.angularDrag = 0.55f;
+                // A let-go stick moves again, so it goes back in the Outbox with its timers
+                // restarted, and peers see where it ends up.
+                _held.bornAt = Time.time;
+                _held._netStill = 0f;
+                if (Net.Ready && !Outbox.Contains(_held)) Outbox.Add(_held);
             }
             _held = null;
         }
@@ -698,7 +703,7 @@ namespace GlowSticks
             {
                 Vector3 dir = cam.transform.forward;
                 // The throw replaces the current velocity and adds a small 1.2 upward lift. The
-                // Outbox then takes over sending its moves, since this stick was already queued.
+                // Outbox then takes over sending its moves, since Release queues the stick again.
                 _held.rb.velocity = dir * Glow.GrabThrowSpeed + Vector3.up * 1.2f;
                 _held.rb.angularVelocity = UnityEngine.Random.insideUnitSphere * 12f;
                 GlowPlugin.LogInfo("glow hurl speed=" + Glow.GrabThrowSpeed.ToString("0.0"));

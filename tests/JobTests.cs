@@ -179,6 +179,15 @@ public class JobTests
         Assert.Single(Host.Sent(3));
         Assert.True(settle.Reliable && (byte)((object[])settle.Content)[1] == 3);
 
+        // a settled stick past its 8 s, picked up and hurled, is sent moving again
+        Host.Run(7f);
+        PhotonNetwork.Sent.Clear();
+        Host.Press(KeyCode.E);
+        Host.Press(KeyCode.Mouse0);
+        Host.Run(1f);
+        Assert.NotEmpty(Host.Sent(2));
+        Assert.Single(Host.Sent(3));
+
         Host.SendSpawn(99, new Vector3(2f, 0.2f, 2f));
         Assert.Equal(2, Host.Sticks.Length);
         PhotonNetwork.LeaveRoom();
