@@ -480,9 +480,11 @@ namespace GlowSticks
                     if (PhotonNetwork.InRoom)
                     {
                         Quaternion rot = Quaternion.LookRotation(vel.sqrMagnitude > 0.01f ? vel.normalized : Vector3.up);
-                        // This is a room object, so it is not tied to the local player. Trim can
-                        // destroy it through PhotonNetwork.Destroy.
-                        go = PhotonNetwork.InstantiateRoomObject(path, pos, rot, 0, data);
+                        // Only the master client may make a room object, which is not tied to the
+                        // local player; any other client makes one it owns. Trim can destroy either
+                        // through PhotonNetwork.Destroy.
+                        go = PhotonNetwork.IsMasterClient ? PhotonNetwork.InstantiateRoomObject(path, pos, rot, 0, data)
+                            : PhotonNetwork.Instantiate(path, pos, rot, 0, data);
                     }
                     else
                     {

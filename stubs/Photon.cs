@@ -81,13 +81,25 @@ namespace Photon.Pun
             return true;
         }
 
-        public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null)
+        /// <summary>Actor 1 made the room and is its master client.</summary>
+        public static bool IsMasterClient => InRoom && LocalPlayer.ActorNumber == 1;
+
+        /// <summary>A networked object the room owns; only the master client may make one.</summary>
+        public static GameObject InstantiateRoomObject(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null) =>
+            IsMasterClient ? Make(prefabName, position, rotation, data, 0) : null;
+
+        /// <summary>A networked object the local player owns.</summary>
+        public static GameObject Instantiate(string prefabName, Vector3 position, Quaternion rotation, byte group = 0, object[] data = null) =>
+            Make(prefabName, position, rotation, data, LocalPlayer.ActorNumber);
+
+        static GameObject Make(string prefabName, Vector3 position, Quaternion rotation, object[] data, int owner)
         {
             GameObject prefab = Resources.Load<GameObject>(prefabName);
             if (prefab == null) return null;
             GameObject go = UnityEngine.Object.Instantiate(prefab, position, rotation);
             PhotonView pv = go.GetComponent<PhotonView>() ?? go.AddComponent<PhotonView>();
             pv.InstantiationData = data;
+            pv.OwnerActorNr = owner;
             return go;
         }
 
@@ -99,7 +111,8 @@ namespace Photon.Pun
         /// <summary>The owner's actor number; 0 is the room.</summary>
         public int OwnerActorNr;
         public object[] InstantiationData;
-        public bool IsMine => !PhotonNetwork.InRoom || OwnerActorNr == PhotonNetwork.LocalPlayer.ActorNumber;
+        public bool IsMine => !PhotonNetwork.InRoom || OwnerActorNr == PhotonNetwork.LocalPlayer.ActorNumber
+            || (OwnerActorNr == 0 && PhotonNetwork.IsMasterClient);
         public void TransferOwnership(Player p) => OwnerActorNr = p.ActorNumber;
     }
 }
