@@ -799,8 +799,10 @@ namespace GlowSticks
             {
                 GlowItem it = All[0]; All.RemoveAt(0);
                 if (it == null) continue;
-                // If the network destroy throws, a local Destroy is used as a fallback.
-                try { if (PhotonNetwork.InRoom) PhotonNetwork.Destroy(it.gameObject); else UnityEngine.Object.Destroy(it.gameObject); }
+                // Only the owner may destroy over the network; anyone else is refused without an
+                // exception, so other sticks are destroyed locally. If the network destroy throws,
+                // a local Destroy is used as a fallback.
+                try { if (PhotonNetwork.InRoom && it.pv != null && it.pv.IsMine) PhotonNetwork.Destroy(it.gameObject); else UnityEngine.Object.Destroy(it.gameObject); }
                 catch { try { UnityEngine.Object.Destroy(it.gameObject); } catch { } }
             }
         }
