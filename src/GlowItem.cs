@@ -513,10 +513,10 @@ namespace GlowSticks
                 LogWarn("glow item: spawn returned null for " + path);
             }
             if (go == null) return null;
-            GlowItem it = Dress(go, colIdx);
-            // _vel is set only after Dress has run Build. The throw itself is applied later, in
-            // Tick.
-            if (it != null) it._vel = vel;
+            // _vel is set before Dress runs Build, so Build takes ownership for the throw. The
+            // throw itself is applied later, in Tick.
+            go.AddComponent<GlowItem>()._vel = vel;
+            Dress(go, colIdx);
             LogInfo("glow item: spawned " + go.name + " at " + pos.ToString("F2"));
             return go;
         }
