@@ -325,7 +325,7 @@ namespace GlowSticks
                 else s._netStill = 0f;
                 // After 0.35 s of stillness, or 8 s after spawn or release, the stick sends one
                 // final Settle and leaves the queue. Peers then pin it in place.
-                if (s._netStill > 0.35f || (Time.time - s.bornAt) > 8f)
+                if (s._netStill > 0.35f || (Time.time - s.bornAt) > Net.TRACK_MAX)
                 {
                     Outbox.RemoveAt(i);
                     s._settled = true;
@@ -333,7 +333,7 @@ namespace GlowSticks
                     continue;
                 }
                 // Moves are throttled to one every 0.09 s per stick, which is about 11 per second.
-                if (Time.time - s._lastSend < 0.09f) continue;
+                if (Time.time - s._lastSend < Net.SEND_GAP) continue;
                 s._lastSend = Time.time;
                 Net.SendMove(s.netId, s.rb.position, s.rb.rotation);
             }

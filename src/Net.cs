@@ -31,8 +31,8 @@ namespace GlowSticks
         /// Time between position sends; at 0.09 s that comes to about 11 sends per second per
         /// moving stick.
         /// </summary>
-        const float SEND_GAP = 0.09f;   // ~11 Hz
-        const float TRACK_MAX = 8f;
+        internal const float SEND_GAP = 0.09f;   // ~11 Hz
+        internal const float TRACK_MAX = 8f;
 
         static bool _reg;
         static float _chkAt;
