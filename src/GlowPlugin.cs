@@ -34,7 +34,7 @@ namespace GlowSticks
             I = this;
             // The debug file is wiped on every start, so it only ever covers the current session.
             DbgReset();
-            Dbg("boot", "awake v1.1.1");
+            Dbg("boot", "awake v" + VERSION);
             // Each init is wrapped on its own so a failure in one still lets the other load.
             try { LangHost.Init(base.Config); Dbg("boot", "lang ok"); }
             catch (Exception e) { Logger.LogError("glow lang: " + e); Dbg("boot", "lang FAIL " + e.Message); }

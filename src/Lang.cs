@@ -173,8 +173,8 @@ namespace GlowSticks
                 new AcceptableValueList<string>("中文", "English"));
             // If binding with an acceptable-values list throws, the entry is bound again with a
             // plain description.
-            try { Lang.E = c.Bind("0.Language", "Language", "中文", d); }
-            catch { Lang.E = c.Bind("0.Language", "Language", "中文", "配置菜单和游戏内提示用的语言。 / Language of the config menu and in-game hints."); }
+            try { Lang.E = c.Bind(Lang.SecLang, Lang.KeyLang, "中文", d); }
+            catch { Lang.E = c.Bind(Lang.SecLang, Lang.KeyLang, "中文", "配置菜单和游戏内提示用的语言。 / Language of the config menu and in-game hints."); }
             Lang.En = Lang.E != null && Lang.E.Value == "English";
             if (Lang.E != null) Lang.E.SettingChanged += OnLangChanged;
         }
