@@ -137,10 +137,10 @@ namespace GlowSticks
             // Pushes the new pose into physics right away, so the first simulation step starts
             // from pos and not from the origin.
             try { Physics.SyncTransforms(); } catch { }
-            float max = vel.magnitude;
+            float speed = vel.magnitude;
             // Caps the launch speed at 16 while keeping its direction. For example, a velocity of
             // magnitude 20 is scaled by 0.8.
-            if (max > 16f) vel *= 16f / max;
+            if (speed > 16f) vel *= 16f / speed;
             rb.velocity = vel;
             rb.angularVelocity = UnityEngine.Random.insideUnitSphere * 9f;
             s._prev = pos;
@@ -462,51 +462,51 @@ namespace GlowSticks
             if (!had) return;
             // If a copy for newId already exists, no duplicate is built.
             if (Remotes.TryGetValue(newId, out GlowStick exist) && exist != null) return;
-            GlowStick child = null;
+            GlowStick copy = null;
             _remoteBuild = true;
             _remoteId = newId;
             try
             {
                 // camDist 0 and the remote flag mean the position is used exactly as received.
-                child = Spawn(pos, Vector3.zero, col, 0f);
+                copy = Spawn(pos, Vector3.zero, col, 0f);
             }
             catch (Exception e) { GlowPlugin.LogWarn("glow claim sp: " + e.Message); }
             finally { _remoteBuild = false; _remoteId = 0; }
-            if (child == null) return;
-            child.netId = newId;
-            child.remote = true;
-            child._settled = false;
-            child._netPos = pos;
+            if (copy == null) return;
+            copy.netId = newId;
+            copy.remote = true;
+            copy._settled = false;
+            copy._netPos = pos;
             // _netHas is set at once, so NetTick holds the copy at pos until a Move arrives.
-            child._netHas = true;
-            Remotes[newId] = child;
+            copy._netHas = true;
+            Remotes[newId] = copy;
         }
 
         public static void RemoteSpawn(int id, Vector3 pos, Vector3 vel, int colIdx)
         {
             if (id == 0) return;
             // A repeated spawn for the same id replaces the old copy instead of leaking it.
-            if (Remotes.TryGetValue(id, out GlowStick ex))
+            if (Remotes.TryGetValue(id, out GlowStick prev))
             {
                 Remotes.Remove(id);
-                if (ex != null) Destroy(ex.gameObject);
+                if (prev != null) Destroy(prev.gameObject);
             }
-            GlowStick child = null;
+            GlowStick copy = null;
             _remoteBuild = true;
             _remoteId = id;
             try
             {
-                child = Spawn(pos, Vector3.zero, ColAt(colIdx), 0f, colIdx);
+                copy = Spawn(pos, Vector3.zero, ColAt(colIdx), 0f, colIdx);
             }
             catch (Exception e) { GlowPlugin.LogWarn("glow remote spawn: " + e.Message); }
             finally { _remoteBuild = false; _remoteId = 0; }
-            if (child == null) return;
-            child.netId = id;
-            child.remote = true;
-            child._settled = false;
-            child._netPos = pos;
-            child._netHas = true;
-            Remotes[id] = child;
+            if (copy == null) return;
+            copy.netId = id;
+            copy.remote = true;
+            copy._settled = false;
+            copy._netPos = pos;
+            copy._netHas = true;
+            Remotes[id] = copy;
         }
 
         public static void RemoteMove(int id, Vector3 pos, Quaternion rot)
@@ -788,8 +788,6 @@ namespace GlowSticks
             if (grabbed) { _prev = rb.position; lostT = 0f; return; }
 
             Vector3 p = rb.position;
-            Vector3 delta = p - _prev;
-            _ = delta.magnitude;
 
             // lost: stick fell below the level or kept falling fast too long
             bool falling = rb.velocity.y < -14f;
