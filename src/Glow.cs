@@ -34,7 +34,7 @@ namespace GlowSticks
         private static bool _init;
 
         // key-press colours, hex strings - edit to your taste
-        public static readonly string[] DEFA_HEX = new string[]{"#FFDE1A","#FF2E29","#40FF47","#338CFF","#FFFFFF","#FF850D","#B847FF","#FF5CC2"};
+        public static readonly string[] DEF_HEX = new string[]{"#FFDE1A","#FF2E29","#40FF47","#338CFF","#FFFFFF","#FF850D","#B847FF","#FF5CC2"};
         private static readonly Color[] DEF_COLORS = new Color[]{new Color(1f,0.87f,0.10f),new Color(1f,0.18f,0.16f),new Color(0.25f,1f,0.28f),new Color(0.20f,0.55f,1f),new Color(1f,1f,1f),new Color(1f,0.52f,0.05f),new Color(0.72f,0.28f,1f),new Color(1f,0.36f,0.76f)};
         /// <summary>
         /// A copy, so LoadColors can overwrite entries without touching the defaults used as
@@ -68,7 +68,7 @@ namespace GlowSticks
             CC = new ConfigEntry<String>[8];
             for (int ci = 0; ci < 8; ci++)
             {
-                CC[ci] = LangHost.B(c, "c" + (ci + 1), DEFA_HEX[ci]);
+                CC[ci] = LangHost.B(c, "c" + (ci + 1), DEF_HEX[ci]);
                 // Live edits in the settings reload the palette at once; ColorGuard covers the
                 // case where this event is not raised.
                 if (CC[ci] != null) CC[ci].SettingChanged += OnColorChanged;
@@ -196,7 +196,7 @@ namespace GlowSticks
         public static bool  LightOn    { get { return CLight == null || CLight.Value; } }
         public static int   LightBudget{ get { return CLightMax == null ? 16 : CLightMax.Value; } }
         // grab action
-        public static bool Enabled2    { get { return Enabled == null ? true : Enabled.Value; } }
+        public static bool IsEnabled   { get { return Enabled == null ? true : Enabled.Value; } }
         public static KeyCode GrabKeyRaw { get { return KGrab == null ? KeyCode.E : KGrab.Value; } }
         public static float GrabRange  { get { return CGrabRange == null ? 3.5f : CGrabRange.Value; } }
         public static float GrabDist   { get { return CGrabDist == null ? 1.35f : CGrabDist.Value; } }
@@ -256,14 +256,14 @@ namespace GlowSticks
             for (int i = 0; i < 8 && i < Colors.Length; i++)
             {
                 ConfigEntry<string> e = (CC != null && i < CC.Length) ? CC[i] : null;
-                string raw = e != null ? e.Value : DEFA_HEX[i];
+                string raw = e != null ? e.Value : DEF_HEX[i];
                 // Each slot falls back to its own default colour, so one bad entry leaves the
                 // other seven as configured.
                 Colors[i] = ParseHex(raw, DEF_COLORS[i]);
                 // Names shown in logs and the HUD become the trimmed, upper-cased hex the user
                 // typed, replacing the initial words like "YELLOW"; an empty entry shows the
                 // default hex.
-                ColorNames[i] = string.IsNullOrEmpty(raw) ? DEFA_HEX[i] : raw.Trim().ToUpperInvariant();
+                ColorNames[i] = string.IsNullOrEmpty(raw) ? DEF_HEX[i] : raw.Trim().ToUpperInvariant();
             }
         }
 

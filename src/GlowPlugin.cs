@@ -84,7 +84,7 @@ namespace GlowSticks
             // Each step has its own try so one failing subsystem does not stop the others for that
             // frame.
             try { LangHost.MenuRefreshTick(); } catch { }
-            try { if (Input.GetKeyDown(KeyCode.X)) Dbg("key", "X pressed lvl=" + InLevel() + " stock=" + Glow.Stock + " cd=" + Glow.CooldownLeft() + " cursor=" + Cursor.lockState + " on=" + Glow.Enabled2); } catch { }
+            try { if (Input.GetKeyDown(KeyCode.X)) Dbg("key", "X pressed lvl=" + InLevel() + " stock=" + Glow.Stock + " cd=" + Glow.CooldownLeft() + " cursor=" + Cursor.lockState + " on=" + Glow.IsEnabled); } catch { }
             try { Glow.Tick(); } catch (Exception e) { LogWarn("glow tick: " + e.Message); Dbg("tick", "EX " + e.Message); }
             try { Net.Tick(); } catch { }
             try { DbgStatus(); } catch { }
@@ -98,7 +98,7 @@ namespace GlowSticks
             try { scene = UnityEngine.SceneManagement.SceneManager.GetActiveScene().name; } catch { }
             bool av = false; try { av = PlayerAvatar.instance != null; } catch { }
             bool cam = false; try { cam = Cam() != null; } catch { }
-            Dbg("st", "lvl=" + InLevel() + " " + Probe() + " scene=" + scene + " real=" + InRealLevel() + " av=" + av + " cam=" + cam + " hud=" + Glow.HudOn + " on=" + Glow.Enabled2 + " stock=" + Glow.Stock + "/" + Glow.MaxStock + " cursor=" + Cursor.lockState);
+            Dbg("st", "lvl=" + InLevel() + " " + Probe() + " scene=" + scene + " real=" + InRealLevel() + " av=" + av + " cam=" + cam + " hud=" + Glow.HudOn + " on=" + Glow.IsEnabled + " stock=" + Glow.Stock + "/" + Glow.MaxStock + " cursor=" + Cursor.lockState);
         }
 
         void OnGUI() { try { Hud.Draw(); } catch { } }

@@ -652,7 +652,7 @@ namespace GlowSticks
             if (!GlowPlugin.InLevel()) { try { Release(); } catch { } return; }
             Camera cam = GlowPlugin.Cam();
             if (cam == null) { Release(); return; }
-            if (!Glow.Enabled2 || Cursor.lockState != CursorLockMode.Locked)
+            if (!Glow.IsEnabled || Cursor.lockState != CursorLockMode.Locked)
             {
                 Release();
                 return;
