@@ -138,10 +138,10 @@ namespace GlowSticks
             if (!Glow.HudOn) return;
             if (!GlowPlugin.InLevel()) return;
             // 局内先画准星提示。
-            float scx = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.2f);
+            float sc = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.2f);
             // A failing hint must not stop the stick bar from drawing, so errors are swallowed
             // here.
-            try { Tip(scx); } catch { }
+            try { Tip(sc); } catch { }
 
             int max = Glow.MaxStock;
             // Stock is clamped into 0..max so a stale or out-of-range count never lights more
@@ -151,7 +151,6 @@ namespace GlowSticks
             // more is drawn.
             if (max <= 0) return;
 
-            float sc = Mathf.Clamp(Screen.height / 1080f, 0.7f, 2.2f);
             float cell = 7f * sc;
             float gap = 4f * sc;
             float pad = 10f * sc;
@@ -174,7 +173,7 @@ namespace GlowSticks
             Rect(new Rect(x, y, panW, 1.5f * sc), new Color(0.45f, 0.65f, 0.9f, 0.30f));
 
             // 棒子条：每格一截荧光柱。
-            Color degLow = Glow.NextColor;           // 亮着的格子都用下一根的颜色
+            Color litColor = Glow.NextColor;         // 亮着的格子都用下一根的颜色
             float cdLeft = Glow.CooldownLeft();
             // Cooldown fraction is measured against a fixed 5 s, not the configured cooldown, so
             // other settings shift the bar's pace.
@@ -193,7 +192,7 @@ namespace GlowSticks
                     // swings between 0.55 and 0.90.
                     if (cooling && i == cur - 1)
                         a = 0.55f + 0.35f * Mathf.Abs(Mathf.Sin(Time.time * 6f)); // 冷却中闪烁
-                    Color c = degLow; c.a = a;
+                    Color c = litColor; c.a = a;
                     Rect(cellR, c);
                     // 高光顶边，像发光管。
                     Rect(new Rect(cellR.x, cellR.y, cellR.width, cellR.height * 0.22f),
