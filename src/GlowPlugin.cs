@@ -115,7 +115,7 @@ namespace GlowSticks
         public static bool InLevel()
         {
             if (!InRealLevel()) return false;
-            DebugProbe();
+            RefreshProbe();
             // A positive run-is-level answer wins over the menu flags; when none of the flags are
             // true, the caller still counts as in a level.
             if (_runLevelTrue) return true;
@@ -126,7 +126,7 @@ namespace GlowSticks
         }
         public static string Probe() { return _probe; }
         // refresh at most once per second.
-        static void DebugProbe()
+        static void RefreshProbe()
         {
             // All SemiFunc flags are refreshed together here, so InLevel may read values up to one
             // second old.
