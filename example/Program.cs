@@ -16,6 +16,7 @@ public static class Level
     {
         foreach (Object o in Object.FindObjectsOfType(typeof(GameObject))) Object.DestroyImmediate(o);
         Paths.ConfigPath = configDir;
+        Directory.CreateDirectory(configDir); // the loader keeps its config folder before any plug-in starts
         SemiFunc.LevelKind = SemiFunc.Kind.Level;
         var floor = new GameObject("Floor");
         floor.transform.position = new Vector3(0f, -0.5f, 0f);
