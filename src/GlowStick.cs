@@ -22,7 +22,6 @@ namespace GlowSticks
         private Material _haloMat, _bodyMat;
         private Light _light;
         private float _haloPulse;
-        private Vector3 _prev;
         internal bool grabbed;
         internal float sortKey;
 
@@ -143,7 +142,6 @@ namespace GlowSticks
             if (speed > 16f) vel *= 16f / speed;
             rb.velocity = vel;
             rb.angularVelocity = UnityEngine.Random.insideUnitSphere * 9f;
-            s._prev = pos;
             try { GlowPlugin.LogInfo("glow spawn at=" + pos.ToString("F1") + " rb=" + rb.position.ToString("F1") + " tf=" + go.transform.position.ToString("F1") + " vel=" + vel.ToString("F1")); } catch { }
             }
             else
@@ -155,7 +153,6 @@ namespace GlowSticks
                 s._netPos = pos;
                 s._settled = false;
                 s._netHas = false;
-                s._prev = pos;
                 go.transform.position = pos;
                 go.transform.rotation = UnityEngine.Random.rotationUniform;
                 s._netRot = go.transform.rotation;
@@ -414,7 +411,6 @@ namespace GlowSticks
                 rb.velocity = Vector3.zero;
                 rb.angularVelocity = Vector3.zero;
                 s.rb = rb;
-                s._prev = pos;
             }
             catch (Exception e) { GlowPlugin.LogWarn("glow claim rb: " + e.Message); }
             // A fresh id stops late Move ticks from the previous owner, which still use the old
@@ -783,9 +779,9 @@ namespace GlowSticks
         private void FixedUpdate()
         {
             if (rb == null) return;
-            // While the stick is held, the lost timer and last position are reset, so the servo
-            // force is never taken for a fall.
-            if (grabbed) { _prev = rb.position; lostT = 0f; return; }
+            // While the stick is held, the lost timer is reset, so the servo force is never taken
+            // for a fall.
+            if (grabbed) { lostT = 0f; return; }
 
             Vector3 p = rb.position;
 
@@ -805,8 +801,6 @@ namespace GlowSticks
                 }
             }
             else stuckFrames = 0;
-
-            _prev = p;
         }
 
         /// <summary>
@@ -848,12 +842,10 @@ namespace GlowSticks
                 }
                 if (found)
                 {
-                    // Places the stick 0.12 above the floor with no motion, and syncs _prev so the
-                    // next step sees no jump.
+                    // Places the stick 0.12 above the floor with no motion.
                     rb.position = bp + Vector3.up * 0.12f;
                     rb.velocity = Vector3.zero;
                     rb.angularVelocity = Vector3.zero;
-                    _prev = rb.position;
                     GlowPlugin.LogInfo("glow rescue: back on floor");
                     return true;
                 }
@@ -862,7 +854,6 @@ namespace GlowSticks
             rb.position = seed + Vector3.up * 0.9f;
             rb.velocity = Vector3.zero;
             rb.angularVelocity = Vector3.zero;
-            _prev = rb.position;
             GlowPlugin.LogInfo("glow rescue: near player");
             return true;
         }
